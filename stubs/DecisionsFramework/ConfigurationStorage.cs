@@ -36,7 +36,7 @@ namespace DecisionsFramework.ServiceLayer.Services.Folder
     {
         public Folder GetFolderByPath(AbstractUserContext userContext, string path)
         {
-            if (!Directory.Exists(Path.Combine(ServiceClientFactory.GetInstance().DataFolder, path)))
+            if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(Path.Combine(ServiceClientFactory.GetInstance().DataFolder, path)))
             {
                 return null;
             }

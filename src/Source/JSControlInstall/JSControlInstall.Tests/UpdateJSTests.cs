@@ -82,8 +82,10 @@ namespace Decisions.JSControlInstall.Tests
         {
             Write("action.xml", "Hello", "ActionControl", StringInput);
 
-            Run("action.xml");
+            // A dashed flag as the last argument is a flag, not a file.
+            string output = Run("action.xml", "-verbose");
 
+            Assert.DoesNotContain("Exception", output);
             XElement registration = Assert.Single(Saved());
             Assert.Equal("JavaScriptAction", registration.Element("ElementAttribute").Element("ElementType").Value);
             Assert.Equal("Hello", registration.Element("ClassName").Value);
@@ -106,7 +108,7 @@ namespace Decisions.JSControlInstall.Tests
             Write("action.xml", "Hello", "Control", string.Empty);
             Run("action.xml");
             Assert.Equal("JavaScriptElement", Assert.Single(Saved()).Element("ElementAttribute").Element("ElementType").Value);
-            Write("byid.xml", "Renamed", "ActionControl", $"<EntityId>{id}</EntityId>");
+            Write("byid.xml", "Renamed", "ActionControl", $"<EntityId>{id}</EntityId>", string.Empty);
             Run("byid.xml");
 
             XElement registration = Assert.Single(Saved());

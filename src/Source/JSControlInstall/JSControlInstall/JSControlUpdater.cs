@@ -58,9 +58,6 @@ namespace Decisions.JSControlInstall
 
                             Program.WriteColoredLine(ConsoleColor.Green, "Connecting to folder service...");
                             FolderServiceClient folderService = new FolderServiceClient();
-                            DecisionsFramework.ServiceLayer.Services.Folder.Folder folder = folderService.GetFolderByPath(userContext, jsinfo.EntityPath);
-                            if (folder == null)
-                                throw new InvalidOperationException($"Folder '{jsinfo.EntityPath}' not found.");
                             ElementRegistration entity = null;
 
                             Program.WriteColoredLine(ConsoleColor.Green, "Checking if entity exists...");
@@ -76,6 +73,9 @@ namespace Decisions.JSControlInstall
 
                             if (entity == null)
                             {
+                                DecisionsFramework.ServiceLayer.Services.Folder.Folder folder = folderService.GetFolderByPath(userContext, jsinfo.EntityPath);
+                                if (folder == null)
+                                    throw new InvalidOperationException($"Folder '{jsinfo.EntityPath}' not found.");
                                 ElementRegistration[] entities = configurationStorageService.FindConfigurationsInFolderByName(userContext, folder.FolderID, jsinfo.EntityName);
                                 if (entities != null && entities.Length > 0)
                                 {

@@ -46,9 +46,9 @@ namespace Decisions.JSControlInstall
             for (int i = 0; i < rawArgs.Length; i++)
             {
                 string value = rawArgs[i] ?? string.Empty;
-                if (value.StartsWith("-") && i + 1 < rawArgs.Length)
+                if (value.StartsWith("-"))
                 {
-                    if (i == 0)
+                    if (i == 0 || i + 1 == rawArgs.Length)
                     {
                         addArg.Invoke(args, argOrder, value, "");
                     }
