@@ -166,6 +166,9 @@ namespace Decisions.JSControlInstall.Tests
         [Fact]
         public void AttachesTheCurrentDirectoryWithoutBuildOutput()
         {
+            // A folder whose name has braces, as GUID-named folders do.
+            Directory.SetCurrentDirectory(Directory.CreateDirectory("{control}").FullName);
+            File.WriteAllText("hello.js", JSFile);
             Directory.CreateDirectory("bin");
             Directory.CreateDirectory("obj");
             File.WriteAllText(Path.Combine("bin", "out.txt"), "x");

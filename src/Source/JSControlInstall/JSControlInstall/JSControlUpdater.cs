@@ -177,7 +177,7 @@ namespace Decisions.JSControlInstall
                             if (jsinfo.AttachArtifacts)
                             {
                                 Program.WriteColoredLine(ConsoleColor.Green, "Preparing artifacts zip...");
-                                Program.WriteColoredLine(ConsoleColor.Gray, $"Archiving {Directory.GetCurrentDirectory()}...");
+                                Program.WriteColoredLine(ConsoleColor.Gray, "Archiving {0}...", Directory.GetCurrentDirectory());
                                 using (MemoryStream artifactStream = new MemoryStream())
                                 {
                                     FastZip fz = new FastZip();
