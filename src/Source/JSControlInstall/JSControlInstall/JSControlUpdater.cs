@@ -12,7 +12,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using T = DecisionsFramework.ServiceLayer.Services.ConfigurationStorage.ElementType;
+using ElementType = DecisionsFramework.ServiceLayer.Services.ConfigurationStorage.ElementType;
 using DataStructureServiceClient = DecisionsFramework.Design.DataStructure.DataStructureServiceClient;
 
 namespace Decisions.JSControlInstall
@@ -127,7 +127,7 @@ namespace Decisions.JSControlInstall
                             entity.ClassName = jsinfo.JSClassName;
                             if (jsinfo.ControlType == CreateJSControlAction.CreateJSControlObjectType.ActionControl)
                             {
-                                entity.ElementAttribute = new T[] { T.JavaScriptAction };
+                                entity.ElementAttribute = new ElementType[] { ElementType.JavaScriptAction };
                                 entity.SubElementType = string.Empty;
                                 entity.InputData = convertJsInfo(jsinfo.Inputs);
                                 entity.OutcomeData = new OutcomeScenarioData[]
@@ -140,7 +140,7 @@ namespace Decisions.JSControlInstall
                             }
                             else if (jsinfo.ControlType == CreateJSControlAction.CreateJSControlObjectType.FlowControl)
                             {
-                                entity.ElementAttribute = new T[] { T.JavaScriptFlow };
+                                entity.ElementAttribute = new ElementType[] { ElementType.JavaScriptFlow };
                                 entity.SubElementType = string.Empty;
                                 entity.InputData = convertJsInfo(jsinfo.Inputs);
                                 entity.OutcomeData =
@@ -152,17 +152,17 @@ namespace Decisions.JSControlInstall
                             }
                             else if (jsinfo.ControlType == CreateJSControlAction.CreateJSControlObjectType.Control)
                             {
-                                entity.ElementAttribute = new T[] { T.JavaScriptElement };
+                                entity.ElementAttribute = new ElementType[] { ElementType.JavaScriptElement };
                                 entity.SubElementType = string.Empty;
                             }
                             else if (jsinfo.ControlType == CreateJSControlAction.CreateJSControlObjectType.Script)
                             {
-                                entity.ElementAttribute = new T[] { T.JavaScriptFile };
+                                entity.ElementAttribute = new ElementType[] { ElementType.JavaScriptFile };
                                 entity.SubElementType = "script";
                             }
                             else if (jsinfo.ControlType == CreateJSControlAction.CreateJSControlObjectType.StyleSheet)
                             {
-                                entity.ElementAttribute = new T[] { T.JavaScriptFile }; 
+                                entity.ElementAttribute = new ElementType[] { ElementType.JavaScriptFile }; 
                                 entity.SubElementType = "style"; 
                             }
 
