@@ -26,7 +26,7 @@ namespace Decisions.JSControlInstall
 
         internal static void Execute()
         {
-            string[] files = Program.GetArguments(string.Empty).ToArray();
+            string[] files = Program.GetArguments(string.Empty);
             XmlSerializer ser = new XmlSerializer(typeof(JSInfoFile));
             foreach (string file in files ?? new string[0])
             {
@@ -114,12 +114,8 @@ namespace Decisions.JSControlInstall
                             {
                                 return
                                     (data??new JSInfoFileData[0]).Select(
-                                        d =>
-                                        {
-                                            string typeName = d.TypeName;
-                                            return new DataDescription(typeCache[typeName], d.Name, d.IsList,
-                                                d.CanBeNull, d.ReadOnly);
-                                        }).ToArray();
+                                        d => new DataDescription(typeCache[d.TypeName], d.Name, d.IsList,
+                                            d.CanBeNull, d.ReadOnly)).ToArray();
                             };
 
                             Program.WriteColoredLine(ConsoleColor.Green, "Preparing element registration...");
