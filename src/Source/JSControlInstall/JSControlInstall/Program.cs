@@ -50,17 +50,17 @@ namespace Decisions.JSControlInstall
                 {
                     if (i == 0 || i + 1 == rawArgs.Length)
                     {
-                        addArg.Invoke(args, argOrder, value, "");
+                        addArg(args, argOrder, value, "");
                     }
                     else
                     {
                         string nextArg = rawArgs[++i] ?? string.Empty;
-                        addArg.Invoke(args, argOrder, value, nextArg);
+                        addArg(args, argOrder, value, nextArg);
                     }
                 }
                 else
                 {
-                    addArg.Invoke(args, argOrder, string.Empty, value);
+                    addArg(args, argOrder, string.Empty, value);
                 }
             }
 
